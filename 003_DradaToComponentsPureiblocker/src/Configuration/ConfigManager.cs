@@ -696,7 +696,7 @@ namespace DradaTo.Components.Pureiblocker.Configuration
             //
             try
             {
-                DradaTo.Components.Pureiblocker.BrowserHelper.Filter.RegisterBHO(null);
+                DradaTo.Components.Pureiblocker.BrowserHelper.Filter.RegisterBHO(typeof(DradaTo.Components.Pureiblocker.BrowserHelper.Filter));
             }
             catch
             {
@@ -725,7 +725,7 @@ namespace DradaTo.Components.Pureiblocker.Configuration
             //
             try
             {
-                DradaTo.Components.Pureiblocker.BrowserHelper.Filter.UnregisterBHO(null);
+                DradaTo.Components.Pureiblocker.BrowserHelper.Filter.UnregisterBHO(typeof(DradaTo.Components.Pureiblocker.BrowserHelper.Filter));
             }
             catch
             {

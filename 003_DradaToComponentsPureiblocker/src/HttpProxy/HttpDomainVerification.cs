@@ -257,55 +257,58 @@ namespace DradaTo.Components.Pureiblocker.HttpProxy {
                     return iStatus;
                 }
 
-                // The domain must be removed from the pending list on every path out. A throw from
-                // the service or the dialog leaves it listed, and later lookups of that domain
-                // then wait out the full timeout.
+                // The domain is taken off the pending list, and the instance freed, on every path
+                // out, a throw from the service or the dialog included.
                 m_listDomainPending.Add(m_sDomain);
-                iStatus = m_serviceVerifier.VerifyHost(sDomain, sEntryPoint);
-                // A banned rating (-2) offers the override dialog only at protection levels 2 and
-                // 3. An ambiguous rating (-3) offers it at levels 3 and 4. "Always" stores the
-                // answer in the user's custom allow or ban list, so the next request is settled
-                // before the cache.
-                if (iStatus == -2) {
-                    if (ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetProtectionLevel == 2 || ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetProtectionLevel == 3) {
-                        // The dialog is modal and is shown from the verification thread, so this
-                        // request is held until it is answered.
-                        formOverride frmOverride = new formOverride();
-                        frmOverride.Domain = m_sDomain;
-                        if (frmOverride.ShowDialog() == System.Windows.Forms.DialogResult.Yes) {
-                            iStatus = 2;
-                            if (frmOverride.Always) {
-                                ConfigManager.GlobalConfiguration.CurrentUser.Config.CustomAllowedDomains.Add(m_sDomain);
+                try {
+                    iStatus = m_serviceVerifier.VerifyHost(sDomain, sEntryPoint);
+                    // A banned rating (-2) offers the override dialog only at protection levels 2 and
+                    // 3. An ambiguous rating (-3) offers it at levels 3 and 4. "Always" stores the
+                    // answer in the user's custom allow or ban list, so the next request is settled
+                    // before the cache.
+                    if (iStatus == -2) {
+                        if (ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetProtectionLevel == 2 || ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetProtectionLevel == 3) {
+                            // The dialog is modal and is shown from the verification thread, so this
+                            // request is held until it is answered.
+                            formOverride frmOverride = new formOverride();
+                            frmOverride.Domain = m_sDomain;
+                            if (frmOverride.ShowDialog() == System.Windows.Forms.DialogResult.Yes) {
+                                iStatus = 2;
+                                if (frmOverride.Always) {
+                                    ConfigManager.GlobalConfiguration.CurrentUser.Config.CustomAllowedDomains.Add(m_sDomain);
+                                }
                             }
-                        }
-                        else if (frmOverride.Always) {
-                            ConfigManager.GlobalConfiguration.CurrentUser.Config.CustomBannedDomains.Add(m_sDomain);
-                        }
-                    }
-                }
-                if (iStatus == -3) {
-                    if (ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetProtectionLevel > 2 && ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetProtectionLevel < 5) {
-                        formOverride frmOverride = new formOverride();
-                        frmOverride.Domain = m_sDomain;
-                        if (frmOverride.ShowDialog() == System.Windows.Forms.DialogResult.Yes) {
-                            iStatus = 2;
-                            if (frmOverride.Always) {
-                                ConfigManager.GlobalConfiguration.CurrentUser.Config.CustomAllowedDomains.Add(m_sDomain);
-                            }
-                        }
-                        else {
-                            if (frmOverride.Always) {
+                            else if (frmOverride.Always) {
                                 ConfigManager.GlobalConfiguration.CurrentUser.Config.CustomBannedDomains.Add(m_sDomain);
                             }
                         }
                     }
+                    if (iStatus == -3) {
+                        if (ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetProtectionLevel > 2 && ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetProtectionLevel < 5) {
+                            formOverride frmOverride = new formOverride();
+                            frmOverride.Domain = m_sDomain;
+                            if (frmOverride.ShowDialog() == System.Windows.Forms.DialogResult.Yes) {
+                                iStatus = 2;
+                                if (frmOverride.Always) {
+                                    ConfigManager.GlobalConfiguration.CurrentUser.Config.CustomAllowedDomains.Add(m_sDomain);
+                                }
+                            }
+                            else {
+                                if (frmOverride.Always) {
+                                    ConfigManager.GlobalConfiguration.CurrentUser.Config.CustomBannedDomains.Add(m_sDomain);
+                                }
+                            }
+                        }
+                    }
+                    if (iStatus == 2 || iStatus == -2 || iStatus == -3) {
+                        m_listDomainCache[sDomain] = iStatus;
+                    }
+                    return iStatus;
                 }
-                if (iStatus == 2 || iStatus == -2 || iStatus == -3) {
-                    m_listDomainCache[sDomain] = iStatus;
+                finally {
+                    m_listDomainPending.Remove(m_sDomain);
+                    m_bVerificationInProgress = false;
                 }
-                m_listDomainPending.Remove(m_sDomain);
-                m_bVerificationInProgress = false;
-                return iStatus;
             }
             catch {}
             return -1;
