@@ -294,7 +294,7 @@ namespace Updater
 			{
 				pud.Text = "No updates are available at this time.";
 				m_bCanClose = true;
-				m_workerUpdate.ReportProgress(m_ciPROGRESS_FINISHED, pud);
+				m_workerUpdate.ReportProgress(m_ciPROGRESS_UNKNOWN, pud);
 			}
 
 		}

@@ -18,6 +18,8 @@ namespace DradaTo.Applications.Pureiblocker {
         static void Main(string[] args) {
             ConfigManager.GlobalConfiguration = ConfigManager.Load();
             ConfigManager.GlobalConfiguration.CurrentUser.Config.UpdatePersonalInformation();
+            // The Browser Helper Object, in Internet Explorer's process, reads the parsed details from the file.
+            ConfigManager.GlobalConfiguration.Save();
             ConfigManager.Install();
             ConfigManager.InstallBrowsers();
 

@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using DradaTo.Components.Pureiblocker.Configuration;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Pureiblocker.Tests {
+    /// <summary> Configurations in folders of their own, and waits for what happens on other threads. </summary>
+    static class TestConfig {
+        public static string NewPath() {
+            string sFolder = Path.Combine(Path.GetTempPath(), "pib-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(sFolder);
+            return Path.Combine(sFolder, "DradaTo.Configuration.Pureiblocker.xml");
+        }
+
+        /// <summary> A new configuration, already registered, made the global one as the program does. </summary>
+        public static ConfigManager Global() {
+            ConfigManager config = ConfigManager.Load(NewPath());
+            config.Registered = true;
+            ConfigManager.GlobalConfiguration = config;
+            return config;
+        }
+
+        public static bool WaitFor(Func<bool> condition, int iMilliseconds = 10000) {
+            for (int i = 0; i < iMilliseconds / 50; i++) {
+                if (condition()) {
+                    return true;
+                }
+                Thread.Sleep(50);
+            }
+            return condition();
+        }
+
+        public static Form OpenForm(string sText) {
+            Form found = null;
+            WaitFor(delegate {
+                foreach (Form form in Application.OpenForms) {
+                    if (form.Text == sText) {
+                        found = form;
+                    }
+                }
+                return found != null;
+            });
+            return found;
+        }
+    }
+}
