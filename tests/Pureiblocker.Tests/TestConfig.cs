@@ -9,6 +9,28 @@ using DradaTo.Components.Pureiblocker.Configuration;
 namespace Pureiblocker.Tests {
     /// <summary> Configurations in folders of their own, and waits for what happens on other threads. </summary>
     static class TestConfig {
+        /// <summary>
+        /// A user-interface thread that lives as long as the tests. Mono's WinForms hands every
+        /// BackgroundWorker report to the first thread that made a control, so that must be this one.
+        /// </summary>
+        public static readonly Control Ui;
+
+        static TestConfig() {
+            ManualResetEvent eventReady = new ManualResetEvent(false);
+            Control ui = null;
+            Thread thread = new Thread(delegate() {
+                ui = new Control();
+                ui.CreateControl();
+                eventReady.Set();
+                Application.Run();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            eventReady.WaitOne();
+            Ui = ui;
+        }
+
         public static string NewPath() {
             string sFolder = Path.Combine(Path.GetTempPath(), "pib-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(sFolder);

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Windows.Forms;
 using StandIns;
 using Updater;
@@ -24,30 +23,23 @@ namespace Pureiblocker.Tests {
             return iPort;
         }
 
-        /// <summary> Runs the updater as its Main does, through the update host's stand-in as the proxy. </summary>
-        private static Thread RunUpdater(int iProxyPort) {
+        /// <summary> Shows the updater as its Main does, through the update host's stand-in as the proxy. </summary>
+        private static formUpdater RunUpdater(int iProxyPort) {
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + iProxyPort);
-            Thread thread = new Thread(delegate() { Application.Run(new formUpdater()); });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
-            return thread;
+            formUpdater updater = null;
+            TestConfig.Ui.Invoke((MethodInvoker)delegate {
+                updater = new formUpdater();
+                updater.Show();
+            });
+            return updater;
         }
 
-        private static string ShownText() {
-            Label label = null;
-            Assert.True(TestConfig.WaitFor(delegate {
-                foreach (Form form in Application.OpenForms) {
-                    if (form is formUpdater) {
-                        label = (Label)form.Controls["m_groupDetails"].Controls["m_labelText"];
-                    }
-                }
-                return label != null && label.Text.StartsWith("No updates");
-            }));
+        private static string ShownText(formUpdater updater) {
+            Label label = (Label)updater.Controls["m_groupDetails"].Controls["m_labelText"];
+            Assert.True(TestConfig.WaitFor(() => label.Text.StartsWith("No updates")));
             // The user closes this notice; the updater allows it.
-            Form updater = label.FindForm();
-            updater.Invoke((MethodInvoker)delegate { updater.Close(); });
-            Assert.True(updater.IsDisposed);
+            updater.BeginInvoke((MethodInvoker)delegate { updater.Close(); });
+            Assert.True(TestConfig.WaitFor(() => updater.IsDisposed));
             return label.Text;
         }
 
@@ -66,8 +58,8 @@ namespace Pureiblocker.Tests {
             UpdateHost host = new UpdateHost(iPort, sHost);
             host.Start();
             try {
-                Thread thread = RunUpdater(iPort);
-                Assert.True(thread.Join(30000));
+                formUpdater updater = RunUpdater(iPort);
+                Assert.True(TestConfig.WaitFor(() => updater.IsDisposed, 30000));
                 Assert.True(victim.HasExited);
                 Assert.Equal("version 1.0.0.1", File.ReadAllText(sProgram + "/filter.dll"));
                 Assert.Equal("version 1.0.0.1", File.ReadAllText(sProgram + "/installed.dll"));
@@ -87,14 +79,12 @@ namespace Pureiblocker.Tests {
             UpdateHost host = new UpdateHost(iPort, sHost);
             host.Start();
             try {
-                RunUpdater(iPort);
-                Assert.Equal("No updates are available at this time.", ShownText());
+                Assert.Equal("No updates are available at this time.", ShownText(RunUpdater(iPort)));
             } finally {
                 host.Stop();
             }
 
-            RunUpdater(iPort);
-            Assert.Equal("No updates are available at this time.", ShownText());
+            Assert.Equal("No updates are available at this time.", ShownText(RunUpdater(iPort)));
         }
     }
 }
