@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using DradaTo.Components.Pureiblocker.Configuration;
 using DradaTo.Components.Pureiblocker.Logging;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Pureiblocker.Tests {
@@ -88,15 +89,23 @@ namespace Pureiblocker.Tests {
         }
 
         [Fact]
-        public void TimeChangeLogsACriticalEventForTheCurrentUserAndSavesIt() {
+        public void TimeChangeIsLoggedAndSavedAndAnUnlockedSessionReloadsTheConfiguration() {
             ConfigManager config = TestConfig.Global();
-            // Windows raises SystemEvents.TimeChanged; Mono never does, so the handler is called as Windows would.
+            // Windows raises SystemEvents.TimeChanged and SessionSwitch; Mono never does, so the
+            // handlers are called as Windows would.
             typeof(ConfigManager).GetMethod("SystemEvents_TimeChanged", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(config, new object[] { null, EventArgs.Empty });
 
             CriticalEvent logged = Assert.Single(ConfigManager.Load(config.Filename).CurrentUser.Config.EventLogger.CriticalEvents);
             Assert.Contains("User " + Environment.UserName + " changed the local system time", logged.Message);
             Assert.NotNull(TestConfig.OpenForm("Time Based Access"));
+
+            MethodInfo switched = typeof(ConfigManager).GetMethod("SystemEvents_SessionSwitch", BindingFlags.NonPublic | BindingFlags.Instance);
+            switched.Invoke(config, new object[] { null, new SessionSwitchEventArgs(SessionSwitchReason.SessionLock) });
+            Assert.Same(config, ConfigManager.GlobalConfiguration);
+            switched.Invoke(config, new object[] { null, new SessionSwitchEventArgs(SessionSwitchReason.SessionUnlock) });
+            Assert.NotSame(config, ConfigManager.GlobalConfiguration);
+            Assert.Equal(ConfigManager.Load().Filename, ConfigManager.GlobalConfiguration.Filename);
         }
     }
 }
