@@ -40,17 +40,9 @@ namespace Pureiblocker.Tests {
             }
         }
 
-        private static int FreePort() {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int iPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return iPort;
-        }
-
         /// <summary> A site on this machine that answers every request with its path. </summary>
         private void StartSite() {
-            m_iSitePort = FreePort();
+            m_iSitePort = TestConfig.FreePort();
             m_site = new HttpListener();
             m_site.Prefixes.Add("http://localhost:" + m_iSitePort + "/");
             m_site.Start();
@@ -112,7 +104,7 @@ namespace Pureiblocker.Tests {
             LocalConfig local = TestConfig.Global().CurrentUser.Config;
             local.CustomBannedDomains.Add("rated.example.org");
             StartSite();
-            int iProxyPort = FreePort();
+            int iProxyPort = TestConfig.FreePort();
             HttpProxyServer server = new HttpProxyServer(iProxyPort, IPAddress.Loopback);
             server.Start();
             try {

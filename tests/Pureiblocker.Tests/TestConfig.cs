@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using DradaTo.Components.Pureiblocker.Configuration;
@@ -43,6 +45,14 @@ namespace Pureiblocker.Tests {
             config.Registered = true;
             ConfigManager.GlobalConfiguration = config;
             return config;
+        }
+
+        public static int FreePort() {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int iPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return iPort;
         }
 
         public static bool WaitFor(Func<bool> condition, int iMilliseconds = 10000) {

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using StandIns;
 using Updater;
@@ -14,14 +13,6 @@ namespace Pureiblocker.Tests {
             + "<UPDATE version=\"1.0.0.1\" nextVersion=\"\"><PREACTION type=\"KILL\" value=\"pibupdatevictim\"/>"
             + "<FILE remoteName=\"http://updates.contentfilter.example/files/filter.dll\" localName=\"{1}/filter.dll\" runCommand=\"{1}/install.sh\"/>"
             + "</UPDATE></APPLICATION></UPDATES>";
-
-        private static int FreePort() {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int iPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return iPort;
-        }
 
         /// <summary> Shows the updater as its Main does, through the update host's stand-in as the proxy. </summary>
         private static formUpdater RunUpdater(int iProxyPort) {
@@ -54,7 +45,7 @@ namespace Pureiblocker.Tests {
             Process.Start("chmod", "+x \"" + sProgram + "/install.sh\"").WaitForExit();
             File.Copy("/bin/sleep", sProgram + "/pibupdatevictim");
             Process victim = Process.Start(sProgram + "/pibupdatevictim", "60");
-            int iPort = FreePort();
+            int iPort = TestConfig.FreePort();
             UpdateHost host = new UpdateHost(iPort, sHost);
             host.Start();
             try {
@@ -75,7 +66,7 @@ namespace Pureiblocker.Tests {
         public void UpdaterSaysNoUpdatesAtTheLatestVersionAndWhenTheHostCannotBeReached() {
             string sHost = Path.GetDirectoryName(TestConfig.NewPath());
             File.WriteAllText(sHost + "/update.xml", string.Format(m_csUPDATE, "1.0.0.0", sHost));
-            int iPort = FreePort();
+            int iPort = TestConfig.FreePort();
             UpdateHost host = new UpdateHost(iPort, sHost);
             host.Start();
             try {
