@@ -18,12 +18,15 @@ namespace DradaTo.Applications.Shadow {
                 AllProcess = System.Diagnostics.Process.GetProcesses();
                 int CSid = System.Diagnostics.Process.GetCurrentProcess().SessionId;
                 foreach (System.Diagnostics.Process Proc in AllProcess) {
-                    if ("DradaTo.Applications.Pureiblocker".StartsWith(Proc.ProcessName)) {
-                        if (Proc.SessionId == CSid) {
-                            ProcessFound = true;
-                            break;
+                    // A process that ended since the list was taken throws when read; it is skipped.
+                    try {
+                        if ("DradaTo.Applications.Pureiblocker".StartsWith(Proc.ProcessName)) {
+                            if (Proc.SessionId == CSid) {
+                                ProcessFound = true;
+                                break;
+                            }
                         }
-                    }
+                    } catch { }
                 }
                 if (!ProcessFound && !System.Environment.HasShutdownStarted) {
                     System.Diagnostics.Process.Start(strExePath, "/NOSPLASH");

@@ -15,17 +15,42 @@ namespace DradaTo.Components.Pureiblocker {
         private Label m_labelText;
         private System.Windows.Forms.Timer m_timerClose;
 
+        private static Control m_controlThread;
+        private static readonly object m_lockThread = new object();
+
         /// <summary>
-        /// Shows the notice on a thread of its own, so it may be called from any thread, and
-        /// returns at once.
+        /// The one thread that makes and shows every window of this library, started on first use
+        /// and kept: WinForms under Mono crashes when several threads make or draw windows at once.
+        /// </summary>
+        internal static Control WindowThread {
+            get {
+                lock (m_lockThread) {
+                    if (m_controlThread == null) {
+                        ManualResetEvent eventReady = new ManualResetEvent(false);
+                        Thread thread = new Thread(delegate() {
+                            m_controlThread = new Control();
+                            m_controlThread.CreateControl();
+                            eventReady.Set();
+                            Application.Run();
+                        });
+                        thread.IsBackground = true;
+                        thread.SetApartmentState(ApartmentState.STA);
+                        thread.Start();
+                        eventReady.WaitOne();
+                    }
+                    return m_controlThread;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Shows the notice on the library's window thread, so it may be called from any thread,
+        /// and returns at once.
         /// </summary>
         public static void Message(string sTitle, string sText) {
-            Thread thread = new Thread(delegate() {
-                Application.Run(new formPopup(sTitle, sText));
+            WindowThread.BeginInvoke((MethodInvoker)delegate() {
+                new formPopup(sTitle, sText).Show();
             });
-            thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
         }
 
         public formPopup(string sTitle, string sText) {
@@ -46,8 +71,11 @@ namespace DradaTo.Components.Pureiblocker {
         }
 
         private void formPopup_Close(object sender, EventArgs e) {
-            m_timerClose.Stop();
             Close();
+            // A notice under a modal dialog is disabled and stays open; the timer tries again.
+            if (IsDisposed) {
+                m_timerClose.Stop();
+            }
         }
 
         private void InitializeComponent() {
@@ -57,7 +85,7 @@ namespace DradaTo.Components.Pureiblocker {
             this.SuspendLayout();
             this.m_labelTitle.Dock = DockStyle.Top;
             this.m_labelTitle.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Bold);
-            this.m_labelTitle.Size = new Size(260, 24);
+            this.m_labelTitle.Size = new Size(260, 40);
             this.m_labelTitle.TextAlign = ContentAlignment.MiddleLeft;
             this.m_labelTitle.Click += new EventHandler(this.formPopup_Close);
             this.m_labelText.Dock = DockStyle.Fill;
@@ -66,7 +94,7 @@ namespace DradaTo.Components.Pureiblocker {
             this.m_timerClose.Interval = m_ciDISPLAY_TIME;
             this.m_timerClose.Tick += new EventHandler(this.formPopup_Close);
             this.BackColor = Color.White;
-            this.ClientSize = new Size(260, 80);
+            this.ClientSize = new Size(260, 96);
             this.Controls.Add(this.m_labelText);
             this.Controls.Add(this.m_labelTitle);
             this.FormBorderStyle = FormBorderStyle.FixedToolWindow;

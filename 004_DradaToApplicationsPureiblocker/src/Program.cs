@@ -29,7 +29,10 @@ namespace DradaTo.Applications.Pureiblocker {
             Timer timerApplications = new Timer();
             timerApplications.Interval = 1000;
             timerApplications.Tick += delegate(object sender, EventArgs e) {
-                ApplicationDetail.ProcessApplications(ConfigManager.GlobalConfiguration.CurrentUser.Config.Applications);
+                // A process that ends while the list is read throws; the next tick scans again.
+                try {
+                    ApplicationDetail.ProcessApplications(ConfigManager.GlobalConfiguration.CurrentUser.Config.Applications);
+                } catch { }
             };
             timerApplications.Start();
 

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -125,7 +126,14 @@ namespace Pureiblocker.Tests {
 
                 ConfigManager.GlobalConfiguration.Registered = false;
                 Assert.Contains("<h2>Internet Access Denied</h2>", Browse(iProxyPort, "GET http://" + sSite + "/ HTTP/1.0\r\n\r\n"));
-                Assert.NotNull(TestConfig.OpenForm("You copy of Pureiblocker is not registered."));
+                // The longest title the library passes a notice is shown whole.
+                Form notice = TestConfig.OpenForm("You copy of Pureiblocker is not registered.");
+                Label title = (Label)typeof(formPopup).GetField("m_labelTitle", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(notice);
+                Size sizeText = Size.Empty;
+                notice.Invoke((MethodInvoker)delegate {
+                    sizeText = TextRenderer.MeasureText(title.Text, title.Font, new Size(title.Width, 0), TextFormatFlags.WordBreak);
+                });
+                Assert.True(sizeText.Height <= title.Height && sizeText.Height > title.Font.Height);
             } finally {
                 server.Stop();
             }
@@ -189,17 +197,33 @@ namespace Pureiblocker.Tests {
         public void OverrideDialogAnsweredAllowAlwaysLetsTheSiteThroughAndKeepsIt() {
             LocalConfig local = TestConfig.Global().CurrentUser.Config;
             local.InternetProtectionLevel = 2;
+            formPopup.Message("Earlier Notice", "shown before the dialog");
+            Form notice = TestConfig.OpenForm("Earlier Notice");
             int iStatus = int.MinValue;
             Thread thread = new Thread(delegate() { iStatus = Verify("override.example.net"); });
             thread.Start();
             formOverride dialog = (formOverride)TestConfig.OpenForm("Pureiblocker");
+            bool bOneThread = false;
+            Rectangle rectAllow = Rectangle.Empty, rectBlock = Rectangle.Empty;
+            Control hit = null;
+            // The notice's time runs out while the dialog waits for its answer.
+            Thread.Sleep(5500);
             dialog.Invoke((MethodInvoker)delegate {
-                dialog.Always = true;
+                bOneThread = !notice.InvokeRequired;
+                rectAllow = dialog.Controls["m_buttonAllow"].Bounds;
+                rectBlock = dialog.Controls["m_buttonBlock"].Bounds;
+                hit = dialog.GetChildAtPoint(new Point(rectBlock.Left + 2, rectBlock.Top + 2));
+                ((CheckBox)dialog.Controls["m_checkAlways"]).Checked = true;
                 Click((PureButton)dialog.Controls["m_buttonAllow"]);
             });
             Assert.True(thread.Join(30000));
             Assert.Equal(2, iStatus);
             Assert.Contains("override.example.net", local.CustomAllowedDomains);
+            // The notice and the dialog share one window thread; the buttons lie apart, inside the dialog.
+            Assert.True(bOneThread);
+            Assert.True(rectAllow.Right < rectBlock.Left && rectBlock.Right <= dialog.ClientSize.Width);
+            Assert.Same(dialog.Controls["m_buttonBlock"], hit);
+            Assert.True(TestConfig.WaitFor(() => notice.IsDisposed));
 
             // At level 4 a banned rating is final; an ambiguous one is offered and, blocked, stays blocked.
             local.InternetProtectionLevel = 4;
