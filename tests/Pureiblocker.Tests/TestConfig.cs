@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using DradaTo.Components.Pureiblocker;
 using DradaTo.Components.Pureiblocker.Configuration;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -12,26 +14,11 @@ namespace Pureiblocker.Tests {
     /// <summary> Configurations in folders of their own, and waits for what happens on other threads. </summary>
     static class TestConfig {
         /// <summary>
-        /// A user-interface thread that lives as long as the tests. Mono's WinForms hands every
-        /// BackgroundWorker report to the first thread that made a control, so that must be this one.
+        /// The library's own window thread, which lives as long as the tests, so that every window
+        /// of this process shares it. Mono's WinForms hands every BackgroundWorker report to the first
+        /// thread that made a control, so that must be this one.
         /// </summary>
-        public static readonly Control Ui;
-
-        static TestConfig() {
-            ManualResetEvent eventReady = new ManualResetEvent(false);
-            Control ui = null;
-            Thread thread = new Thread(delegate() {
-                ui = new Control();
-                ui.CreateControl();
-                eventReady.Set();
-                Application.Run();
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
-            eventReady.WaitOne();
-            Ui = ui;
-        }
+        public static readonly Control Ui = (Control)typeof(formPopup).GetProperty("WindowThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         public static string NewPath() {
             string sFolder = Path.Combine(Path.GetTempPath(), "pib-" + Guid.NewGuid().ToString("N"));
