@@ -51,6 +51,7 @@ namespace Updater
 		{
 			public int Min;
 			public int Max;
+			public int Value;
 
 			public string Text;
 
@@ -60,6 +61,7 @@ namespace Updater
 			{
 				Min = 0;
 				Max = 100;
+				Value = 0;
 
 				Text = string.Empty;
 		
@@ -123,6 +125,8 @@ namespace Updater
 					pud.Text = "No updates are available at this time.";
 					m_workerUpdate.ReportProgress(m_ciPROGRESS_UNKNOWN, pud);
 					m_bCanClose = true;
+					System.Threading.Thread.Sleep(3000);
+					m_workerUpdate.ReportProgress(m_ciPROGRESS_FINISHED, pud);
 					
 					return;
 				}
@@ -156,6 +160,8 @@ namespace Updater
 					pud.Text = "No updates are available at this time.";
 					m_workerUpdate.ReportProgress(m_ciPROGRESS_UNKNOWN, pud);
 					m_bCanClose = true;
+					System.Threading.Thread.Sleep(3000);
+					m_workerUpdate.ReportProgress(m_ciPROGRESS_FINISHED, pud);
 
 					return;
 				}
@@ -228,6 +234,7 @@ namespace Updater
 
 					pud.Min = 0;
 					pud.Max = iTotalSize;
+					pud.Value = 0;
 
 					pud.Progress = "Downloading Update 0 bytes of " + iTotalSize + " bytes";
 
@@ -292,9 +299,14 @@ namespace Updater
 			}
 			catch (Exception)
 			{
-				pud.Text = "No updates are available at this time.";
+				if (iProcessIndex == 0)
+					pud.Text = "No updates are available at this time.";
+				else
+					pud.Text = "Update " + iProcessIndex + " could not be installed. Please try again later.";
 				m_bCanClose = true;
 				m_workerUpdate.ReportProgress(m_ciPROGRESS_UNKNOWN, pud);
+				System.Threading.Thread.Sleep(3000);
+				m_workerUpdate.ReportProgress(m_ciPROGRESS_FINISHED, pud);
 			}
 
 		}
@@ -338,39 +350,46 @@ namespace Updater
 
 			myWebRequest = WebRequest.Create(sUrl);
 			myWebResponse = myWebRequest.GetResponse();
+			FileStream fs = null;
+			try
+			{
+				Stream responseStream = myWebResponse.GetResponseStream();
+
+				byte[] buf = new byte[10 * 1024];
+		
+				if (System.IO.File.Exists(sFilename))
+					System.IO.File.Delete(sFilename);
+
+				// now we create the FileStream object.
+				fs = System.IO.File.Create(sFilename);
+		
+				int iTotal = progressData.Value;
+
+				int iSize;
+				do
+				{		
+					// read bytes from webpage object.
+					iSize = responseStream.Read(buf, 0, buf.Length);
+
+					// save them in file.
+					fs.Write(buf, 0, iSize);
+
+					iTotal += iSize;
+					progressData.Value = iTotal;
+
+					progressData.Progress = "Downloaded " + iTotal.ToString() + " bytes of " + progressData.Max  + " bytes";
+
 				
-			Stream responseStream = myWebResponse.GetResponseStream();
+					m_workerUpdate.ReportProgress(iTotal, progressData);
 
-			byte[] buf = new byte[10 * 1024];
-		
-			if (System.IO.File.Exists(sFilename))
-				System.IO.File.Delete(sFilename);
-
-			// now we create the FileStream object.
-			FileStream fs = System.IO.File.Create(sFilename);
-		
-			int iTotal = m_progressBar.Value;
-
-			int iSize;
-			do
-			{		
-                // read bytes from webpage object.
-				iSize = responseStream.Read(buf, 0, buf.Length);
-
-				// save them in file.
-				fs.Write(buf, 0, iSize);
-
-				iTotal += iSize;
-
-				progressData.Progress = "Downloaded " + iTotal.ToString() + " bytes of " + progressData.Max  + " bytes";
-
-				
-				m_workerUpdate.ReportProgress(iTotal, progressData);
-
-			} while ( iSize > 0);
-		
-			myWebResponse.Close();
-			fs.Close();
+				} while ( iSize > 0);
+			}
+			finally
+			{
+				myWebResponse.Close();
+				if (fs != null)
+					fs.Close();
+			}
 
 			return 0;
 		}
@@ -419,12 +438,11 @@ namespace Updater
 					if (m_progressBar.Minimum != pud.Min)
 						m_progressBar.Minimum = pud.Min;
 
-					if (m_progressBar.Value != e.ProgressPercentage)
-						m_progressBar.Value = e.ProgressPercentage;
-				
-
 					if (m_progressBar.Maximum != pud.Max)
 						m_progressBar.Maximum = pud.Max;
+
+					if (m_progressBar.Value != e.ProgressPercentage)
+						m_progressBar.Value = e.ProgressPercentage;
 
 					if (!m_progressBar.Visible)
 						m_progressBar.Visible = true;

@@ -24,7 +24,7 @@ namespace Pureiblocker.Tests {
             string sFile = ConfigManager.Load().Filename;
             byte[] abSaved = File.ReadAllBytes(sFile);
             try {
-                SaveDetails(true, "alice@example.org", "1234567812345678");
+                SaveDetails(true, "alice@example.org", "1234567812345678", "\"Bob Smith\"@example.org");
                 ExplorerHost browser = new ExplorerHost();
                 Filter filter = new Filter();
                 Assert.Equal(0, filter.SetSite(browser));
@@ -38,6 +38,8 @@ namespace Pureiblocker.Tests {
                     Assert.Contains("document.all.tags(\"INPUT\");\r\nfor(var __PIB__iIndex = 0; __PIB__iIndex < __PIB__oInputList.length; __PIB__iIndex++)\r\n{\r\nif(__PIB__oInputList[__PIB__iIndex].value.toUpperCase().indexOf(\"" + sEntry + "\")", sInterval);
                     Assert.Contains("innerText.toUpperCase().indexOf(\"" + sEntry + "\")", sInterval);
                 }
+                // A quote in a detail is written escaped, so the script stays whole.
+                Assert.Contains("value.toUpperCase().indexOf(\"\\\"BOB SMITH\\\"@EXAMPLE.ORG\")", sInterval);
 
                 SaveDetails(false, "alice@example.org");
                 browser.CompletePage(null, "http://www.example.com/");

@@ -25,6 +25,7 @@ namespace Pureiblocker.Tests {
             local.InternetTimeLimit = new TimeSpanSegment(2, 30, 0);
             local.CustomBannedDomains.Add("banned.example.net");
             local.CustomAllowedDomains.Add("allowed.example.org");
+            local.PersonalDetails.Add("zoë@example.org");
             ApplicationDetail application = new ApplicationDetail();
             application.Name = "Game";
             application.ProcessName = "GAME";
@@ -43,6 +44,7 @@ namespace Pureiblocker.Tests {
             Assert.Equal(new TimeSpan(2, 30, 0), loaded.InternetTimeLimit.ToTimeSpan());
             Assert.Equal(new[] { "banned.example.net" }, loaded.CustomBannedDomains);
             Assert.Equal(new[] { "allowed.example.org" }, loaded.CustomAllowedDomains);
+            Assert.Equal(new[] { "zoë@example.org" }, loaded.PersonalDetails);
             Assert.Single(loaded.Applications);
             Assert.Equal("GAME", loaded.Applications[0].ProcessName);
             Assert.True(loaded.Applications[0].IsBanned);

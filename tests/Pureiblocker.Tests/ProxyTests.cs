@@ -134,6 +134,15 @@ namespace Pureiblocker.Tests {
                     sizeText = TextRenderer.MeasureText(title.Text, title.Font, new Size(title.Width, 0), TextFormatFlags.WordBreak);
                 });
                 Assert.True(sizeText.Height <= title.Height && sizeText.Height > title.Font.Height);
+
+                // Stopped and started again, the server serves and is then closed by Dispose.
+                ConfigManager.GlobalConfiguration.Registered = true;
+                server.Stop();
+                Thread.Sleep(500);
+                server.Start();
+                Assert.EndsWith("page /again", Browse(iProxyPort, "GET http://" + sSite + "/again HTTP/1.0\r\nHost: " + sSite + "\r\n\r\n"));
+                server.Dispose();
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", iProxyPort));
             } finally {
                 server.Stop();
             }

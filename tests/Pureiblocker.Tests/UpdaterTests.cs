@@ -27,9 +27,7 @@ namespace Pureiblocker.Tests {
 
         private static string ShownText(formUpdater updater) {
             Label label = (Label)updater.Controls["m_groupDetails"].Controls["m_labelText"];
-            Assert.True(TestConfig.WaitFor(() => label.Text.StartsWith("No updates")));
-            // The user closes this notice; the updater allows it.
-            updater.BeginInvoke((MethodInvoker)delegate { updater.Close(); });
+            // The updater shows its last word a moment, then closes itself: it has no close box.
             Assert.True(TestConfig.WaitFor(() => updater.IsDisposed));
             return label.Text;
         }
@@ -63,7 +61,7 @@ namespace Pureiblocker.Tests {
         }
 
         [Fact]
-        public void UpdaterSaysNoUpdatesAtTheLatestVersionAndWhenTheHostCannotBeReached() {
+        public void UpdaterSaysNoUpdatesAtTheLatestVersionAndWhenTheHostCannotBeReachedAndTellsOfAFailedUpdate() {
             string sHost = Path.GetDirectoryName(TestConfig.NewPath());
             File.WriteAllText(sHost + "/update.xml", string.Format(m_csUPDATE, "1.0.0.0", sHost));
             int iPort = TestConfig.FreePort();
@@ -71,6 +69,9 @@ namespace Pureiblocker.Tests {
             host.Start();
             try {
                 Assert.Equal("No updates are available at this time.", ShownText(RunUpdater(iPort)));
+                // The update's file is missing on the host, so its download fails.
+                File.WriteAllText(sHost + "/update.xml", string.Format(m_csUPDATE, "1.0.0.1", sHost));
+                Assert.Equal("Update 1 could not be installed. Please try again later.", ShownText(RunUpdater(iPort)));
             } finally {
                 host.Stop();
             }

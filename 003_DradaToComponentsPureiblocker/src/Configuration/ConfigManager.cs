@@ -373,7 +373,7 @@ namespace DradaTo.Components.Pureiblocker.Configuration
 
                     byte[] bytesEncryptBuffer = Encrypt(bytesFileBuffer, bytesKeyBuffer);
                     
-                    string sTemp = Encoding.ASCII.GetString(bytesEncryptBuffer);
+                    string sTemp = Encoding.UTF8.GetString(bytesEncryptBuffer);
                     StringReader rdrFile = new StringReader(sTemp);
 
                     XmlSerializer serializer = new XmlSerializer(typeof(ConfigManager));
@@ -443,6 +443,7 @@ namespace DradaTo.Components.Pureiblocker.Configuration
                         //
                         rVal = new ConfigManager();
                         rVal.Filename = sFilename;
+                        rVal.Dispose();
 
                         return null;
 
@@ -573,7 +574,7 @@ namespace DradaTo.Components.Pureiblocker.Configuration
                 //
                 // GET THE BYTES TO ENCRYPT AND WRITE
                 //
-                byte[] bytesFileBuffer = Encoding.ASCII.GetBytes(sTemp);
+                byte[] bytesFileBuffer = Encoding.UTF8.GetBytes(sTemp);
                 byte[] bytesKeyBuffer = Encoding.ASCII.GetBytes(m_csCONFIG_KEY);
 
                 byte[] bytesEncryptBuffer = Encrypt(bytesFileBuffer, bytesKeyBuffer);
@@ -601,12 +602,13 @@ namespace DradaTo.Components.Pureiblocker.Configuration
         {
             //
             // ATTEMPT AN ADD OF PERMISSION FOR EVERYONE.  THIS ALLOWS FOR "RUN" AS BOTH POWER USER AND ADMIN
+            // - Modify lets each account read, write and replace the file, but not change its permissions
             //
             try
             {
                 FileSystemAccessRule rule = new FileSystemAccessRule(
                     "Everyone",
-                    FileSystemRights.FullControl,
+                    FileSystemRights.Modify,
                     AccessControlType.Allow);
 
                 FileSecurity security = File.GetAccessControl(sFilename);
@@ -709,6 +711,7 @@ namespace DradaTo.Components.Pureiblocker.Configuration
             {
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(ConfigManager.m_csCONFIG_STARTUPKEY, true);
                 key.SetValue(ConfigManager.m_csCONFIG_APPNAME, System.Windows.Forms.Application.ExecutablePath);
+                key.Close();
 
                 return true;
             }
@@ -737,8 +740,14 @@ namespace DradaTo.Components.Pureiblocker.Configuration
             try
             {
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(ConfigManager.m_csCONFIG_STARTUPKEY, true);
-                key.DeleteValue(ConfigManager.m_csCONFIG_APPNAME);
-                key.Close();
+                try
+                {
+                    key.DeleteValue(ConfigManager.m_csCONFIG_APPNAME);
+                }
+                finally
+                {
+                    key.Close();
+                }
 
                 return true;
             }

@@ -95,6 +95,11 @@ namespace DradaTo.Components.Pureiblocker.Configuration {
 
             foreach (string sDetails in ConfigManager.GlobalConfiguration.CurrentUser.Config.PersonalDetails) {
                 sParsedElement = sDetails.ToUpper();
+                // A number stored in its international form (+44...) is taken in its national form
+                // (0...), from which the variants below are made.
+                if (sParsedElement.StartsWith("+44")) {
+                    sParsedElement = "0" + sParsedElement.Substring(3);
+                }
                 // A 16-digit number is added whole and as its four 4-digit groups, so a number
                 // typed in groups still matches. For example, "1234567812345678" also adds "1234",
                 // "5678", "1234" and "5678".

@@ -1,5 +1,7 @@
 using System;
 using System.Text;
+using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using DradaTo.Components.Pureiblocker.Services;
 using DradaTo.Components.Pureiblocker.Configuration;
@@ -8,7 +10,7 @@ namespace DradaTo.Components.Pureiblocker.HttpProxy {
     /// Decides per domain whether the proxy lets a request through. A positive status (2) allows
     /// it, and negative statuses select a block page in GetBlockResponse. One instance runs one
     /// verification at a time. Shared lists and counters are static, so they are common to every
-    /// instance.
+    /// instance; the lists are safe for several threads, and the counters change under a lock.
     /// </summary>
     public class HttpDomainVerification {
 
@@ -31,9 +33,9 @@ namespace DradaTo.Components.Pureiblocker.HttpProxy {
         private static string[] m_asPassTLDs;
         private static int m_iVerificationTimeOut;
         private static int m_iVerificationPendingInterval;
-        private static List<string> m_listDomainPending;
+        private static ArrayList m_listDomainPending;
         private static List<string> m_listQuick;
-        private static Dictionary<string, int> m_listDomainCache;
+        private static ConcurrentDictionary<string, int> m_listDomainCache;
         private static PIBService m_serviceVerifier;
         private static bool m_bInternetAccess;
 
@@ -45,6 +47,7 @@ namespace DradaTo.Components.Pureiblocker.HttpProxy {
         private static DateTime m_dtBrowsingLast;
         private static bool m_bBrowsing;
         private static bool m_bLimitHit;
+        private static object m_oTimeLock = new object();
 
         private HttpDomainVerificationDelgate m_delegateCallBack;
 
@@ -68,17 +71,17 @@ namespace DradaTo.Components.Pureiblocker.HttpProxy {
             // Requests to these exact hosts are allowed before the registration, schedule and
             // time-limit checks. This keeps them reachable even when everything else is blocked.
             m_asPassDomains = new string[] { "verify.filterhost.example", "www.filterhost.example", "www.vendorhome.example", "secure.filterhost.example", "forums.filterhost.example", "livechat.filterhost.example" };
-            // These are matched with EndsWith on the whole host, so ".ac" also matches any host
-            // ending in those letters, not just that label.
-            m_asPassTLDs = new string[] { ".ac", ".edu", ".aero", ".arpa", ".coop", ".gov", ".int", ".mil", ".museum", ".travel", ".ac.uk", "edu.uk", ".aero.uk", ".arpa.uk", ".coop.uk", ".edu.uk", ".gov.uk", ".int.uk", ".mil.uk", ".museum.uk", ".travel.uk", ".police.uk", ".mod.uk", ".nhs.uk" };
+            // These are matched with EndsWith on the whole host, so each matches the host's last
+            // labels, as ".ac.uk" matches "www.example.ac.uk".
+            m_asPassTLDs = new string[] { ".ac", ".edu", ".aero", ".arpa", ".coop", ".gov", ".int", ".mil", ".museum", ".travel", ".ac.uk", ".edu.uk", ".aero.uk", ".arpa.uk", ".coop.uk", ".edu.uk", ".gov.uk", ".int.uk", ".mil.uk", ".museum.uk", ".travel.uk", ".police.uk", ".mod.uk", ".nhs.uk" };
 
             // The wait for another thread's pending lookup of the same domain is capped at 60000
             // ms, polled every 50 ms (at most 1200 sleeps).
             m_iVerificationTimeOut = 60000;
             m_iVerificationPendingInterval = 50;
-            m_listDomainPending = new List<string>();
+            m_listDomainPending = ArrayList.Synchronized(new ArrayList());
             m_listQuick = new List<string>();
-            m_listDomainCache = new Dictionary<string, int>();
+            m_listDomainCache = new ConcurrentDictionary<string, int>();
             m_serviceVerifier = new PIBService();
             m_bInternetAccess = true;
 
@@ -156,34 +159,36 @@ namespace DradaTo.Components.Pureiblocker.HttpProxy {
                         return m_ciSTATUS_INTERNET_ACCESS_SCHEDULE;
                     }
                 }
-                // Online time is only accumulated when requests arrive. The first request just
-                // starts the clock.
-                if (!m_bBrowsing) {
-                    m_bBrowsing = true;
-                    m_dtBrowsingLast = DateTime.Now;
-                }
-                else {
-                    // A gap under 2.5 minutes counts in full. A longer gap counts as a single
-                    // minute. For example, requests at 10:00 and 10:02 add 2 minutes, while
-                    // requests at 10:00 and 10:30 add 1 minute.
-                    if (m_dtBrowsingLast.AddMinutes(2.5) > DateTime.Now) {
-                        m_timeOnline = m_timeOnline.Add(DateTime.Now - m_dtBrowsingLast);
+                lock (m_oTimeLock) {
+                    // Online time is only accumulated when requests arrive. The first request just
+                    // starts the clock.
+                    if (!m_bBrowsing) {
+                        m_bBrowsing = true;
+                        m_dtBrowsingLast = DateTime.Now;
                     }
                     else {
-                        m_timeOnline = m_timeOnline.Add(new TimeSpan(0, 1, 0));
-                    }
-                    m_dtBrowsingLast = DateTime.Now;
-                }
-                if (ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetTimeLimited) {
-                    // The comparison is strict, so reaching exactly the limit still allows
-                    // browsing until the next request pushes past it.
-                    if (m_timeOnline > ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetTimeLimit.ToTimeSpan()) {
-                        if (!m_bLimitHit) {
-                            m_bLimitHit = true;
+                        // A gap under 2.5 minutes counts in full. A longer gap counts as a single
+                        // minute. For example, requests at 10:00 and 10:02 add 2 minutes, while
+                        // requests at 10:00 and 10:30 add 1 minute.
+                        if (m_dtBrowsingLast.AddMinutes(2.5) > DateTime.Now) {
+                            m_timeOnline = m_timeOnline.Add(DateTime.Now - m_dtBrowsingLast);
                         }
-                        return m_ciSTATUS_INTERNET_ACCESS_TIMELIMIT;
+                        else {
+                            m_timeOnline = m_timeOnline.Add(new TimeSpan(0, 1, 0));
+                        }
+                        m_dtBrowsingLast = DateTime.Now;
                     }
-                    m_bLimitHit = false;
+                    if (ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetTimeLimited) {
+                        // The comparison is strict, so reaching exactly the limit still allows
+                        // browsing until the next request pushes past it.
+                        if (m_timeOnline > ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetTimeLimit.ToTimeSpan()) {
+                            if (!m_bLimitHit) {
+                                m_bLimitHit = true;
+                            }
+                            return m_ciSTATUS_INTERNET_ACCESS_TIMELIMIT;
+                        }
+                        m_bLimitHit = false;
+                    }
                 }
                 if (ConfigManager.GlobalConfiguration.CurrentUser.Config.CustomBannedDomains.Contains(sDomain)) {
                     return -2;

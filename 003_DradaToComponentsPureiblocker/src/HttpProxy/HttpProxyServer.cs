@@ -8,7 +8,7 @@ using System.Runtime.Remoting;
 namespace DradaTo.Components.Pureiblocker.HttpProxy {
     /// <summary>
     /// Accepts TCP connections and creates one HttpProxyClient for each. Clients remove themselves
-    /// through the RemoveClient callback.
+    /// through the RemoveClient callback, on their own threads, so the list is synchronized.
     /// </summary>
     public class HttpProxyServer : IDisposable {
 
@@ -60,17 +60,19 @@ namespace DradaTo.Components.Pureiblocker.HttpProxy {
             m_iMaxQueueLength = 256;
             m_bDisposed = false;
             m_ipAddress = ipAddress;
-            m_listClients = new ArrayList();
+            m_listClients = ArrayList.Synchronized(new ArrayList());
         }
 
         /// <summary>
-        /// Re-arms BeginAccept after every connection, even if handling it failed. If re-arming
-        /// fails, for example because the socket was closed by Stop, the whole server is disposed.
+        /// Re-arms BeginAccept on its own listener after every connection, even if handling it
+        /// failed. If re-arming fails, for example because the socket was closed by Stop, the whole
+        /// server is disposed, unless Restart has started a new listener in its place.
         /// </summary>
         protected virtual void OnAccept(IAsyncResult asyncResult) {
 
+            Socket sockListener = (Socket)asyncResult.AsyncState;
             try {
-                Socket sockIncoming = m_sockListener.EndAccept(asyncResult);
+                Socket sockIncoming = sockListener.EndAccept(asyncResult);
                 if (sockIncoming != null) {
                     HttpProxyClient client = new HttpProxyClient(sockIncoming, new HttpProxyClient.CleanUpDelegate(RemoveClient));
                     AddClient(client);
@@ -82,32 +84,42 @@ namespace DradaTo.Components.Pureiblocker.HttpProxy {
             catch {}
 
             try {
-               m_sockListener.BeginAccept(new AsyncCallback(OnAccept), m_sockListener);
+               sockListener.BeginAccept(new AsyncCallback(OnAccept), sockListener);
             }
             catch {
-                Dispose();
+                lock (this) {
+                    if (m_sockListener == null || m_sockListener == sockListener) {
+                        Dispose();
+                    }
+                }
             }
         }
 
         // Methods
         public void Start() {
 
-            // Binding fails if the port is in use. The exception reaches the caller.
-            m_sockListener = new Socket(Address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-            m_sockListener.Bind(new IPEndPoint (Address, Port));
-            m_sockListener.Listen(m_iMaxQueueLength);
-            m_sockListener.BeginAccept(new AsyncCallback(OnAccept), m_sockListener);
+            // Binding fails if the port is in use. The exception reaches the caller. A server
+            // started again after Stop can be disposed again.
+            lock (this) {
+                m_bDisposed = false;
+                m_sockListener = new Socket(Address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                m_sockListener.Bind(new IPEndPoint (Address, Port));
+                m_sockListener.Listen(m_iMaxQueueLength);
+                m_sockListener.BeginAccept(new AsyncCallback(OnAccept), m_sockListener);
+            }
         }
 
         public void Stop() {
 
-            if (m_sockListener == null) {
-                return;
+            lock (this) {
+                if (m_sockListener == null) {
+                    return;
+                }
+                // Closing the listener makes the pending accept complete. OnAccept then fails to
+                // re-arm and calls Dispose.
+                m_sockListener.Close();
+                m_sockListener = null;
             }
-            // Closing the listener makes the pending accept complete. OnAccept then fails to
-            // re-arm and calls Dispose.
-            m_sockListener.Close();
-            m_sockListener = null;
         }
 
         public void Restart() {
@@ -143,9 +155,12 @@ namespace DradaTo.Components.Pureiblocker.HttpProxy {
             }
 
             // This loop ends only because each client's Dispose removes it from the list through
-            // the cleanup callback.
-            while (Clients.Count > 0) {
-                ((HttpProxyClient)Clients[0]).Dispose();
+            // the cleanup callback. The list is held meanwhile, so no other client leaves it between
+            // the count and the first entry.
+            lock (Clients.SyncRoot) {
+                while (Clients.Count > 0) {
+                    ((HttpProxyClient)Clients[0]).Dispose();
+                }
             }
             m_bDisposed = true;
         }

@@ -1,7 +1,7 @@
 namespace DradaTo.Components.Pureiblocker.Properties {
     /// <summary>
     /// The pages the filter shows in place of what it blocks. PIBPersonalDetails is written into a
-    /// JavaScript "..." literal, so it holds no double quotes and no line breaks.
+    /// JavaScript "..." literal, escaped by the Browser Helper Object's Filter.
     /// </summary>
     internal static class Resources {
         private const string m_csPAGE = "<html><head><title>Pureiblocker</title></head><body style='font-family:sans-serif'><h2>{0}</h2><p>{1}</p></body></html>";
