@@ -152,7 +152,7 @@ namespace DradaTo.Components.Pureiblocker.HttpProxy {
                     return m_ciSTATUS_INTERNET_ACCESS_UNREGISTERED;
                 }
                 if (!m_bInternetAccess) {
-                    return m_ciSTATUS_TIMED_OUT;
+                    return m_ciSTATUS_INTERNET_ACCESS_OFF;
                 }
                 if (ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetScheduled) {
                     if (!ConfigManager.GlobalConfiguration.CurrentUser.Config.InternetSchedule.CheckState(DateTime.Now)) {
