@@ -16,12 +16,12 @@ namespace DradaTo.Applications.Shadow {
             while (Loop && !System.Environment.HasShutdownStarted) {
                 ProcessFound = false;
                 AllProcess = System.Diagnostics.Process.GetProcesses();
-                int CSid = System.Diagnostics.Process.GetCurrentProcess().SessionId;
+                int CurrentSessionId = System.Diagnostics.Process.GetCurrentProcess().SessionId;
                 foreach (System.Diagnostics.Process Proc in AllProcess) {
                     // A process that ended since the list was taken throws when read; it is skipped.
                     try {
                         if ("DradaTo.Applications.Pureiblocker".StartsWith(Proc.ProcessName)) {
-                            if (Proc.SessionId == CSid) {
+                            if (Proc.SessionId == CurrentSessionId) {
                                 ProcessFound = true;
                                 break;
                             }

@@ -81,7 +81,7 @@ namespace DradaTo.Components.Pureiblocker.Configuration {
 
         public static List<ApplicationDetail> DetectApplications() {
             List<string> listFiles = new List<string>();
-            string sStartMenu = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu); ;
+            string sStartMenu = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
 
             FindLinks(sStartMenu, listFiles);
             // Removes the "\Application Data" segment so the second search starts at that folder's
@@ -93,7 +93,7 @@ namespace DradaTo.Components.Pureiblocker.Configuration {
             List<string> listApps = new List<string>();
             string sProcess, sLongPath;
             FileShortcut oShortcut;
-            ApplicationDetail iDetail;
+            ApplicationDetail oDetail;
 
             foreach (string sFile in listFiles) {
                 oShortcut = new FileShortcut(sFile);
@@ -105,12 +105,12 @@ namespace DradaTo.Components.Pureiblocker.Configuration {
                 // duplicates are ignored.
                 if ((sProcess.Length > 0) && (sLongPath.ToUpper().EndsWith("EXE")) && (sProcess != "EXPLORER") && (! sProcess.StartsWith("DRADATO")) && (! listApps.Contains(sProcess))) {
                     listApps.Add(sProcess);
-                    iDetail = new ApplicationDetail();
-                    iDetail.Name = oShortcut.Name;
-                    iDetail.Description = oShortcut.Description;
-                    iDetail.ProcessName = sProcess;
+                    oDetail = new ApplicationDetail();
+                    oDetail.Name = oShortcut.Name;
+                    oDetail.Description = oShortcut.Description;
+                    oDetail.ProcessName = sProcess;
 
-                    listApplications.Add(iDetail);
+                    listApplications.Add(oDetail);
                 }
             }
 

@@ -287,10 +287,10 @@ namespace DradaTo.Components.Pureiblocker.Configuration
         public static void InstallBrowsers()
         {
             // set up the delegate object
-            System.Threading.ThreadStart s = new System.Threading.ThreadStart(ConfigManager.InstallBrowserEntry);
+            System.Threading.ThreadStart threadStart = new System.Threading.ThreadStart(ConfigManager.InstallBrowserEntry);
 
             // spin the thread up
-            System.Threading.Thread thread = new System.Threading.Thread(s);
+            System.Threading.Thread thread = new System.Threading.Thread(threadStart);
 
             // set the thread off and running
             thread.Start();

@@ -89,7 +89,7 @@ namespace DradaTo.Components.Pureiblocker.Configuration {
         /// </summary>
         public void UpdatePersonalInformation() {
             string sParsedElement;
-            double iNumeric;
+            double dNumeric;
 
             m_listPersonalDetailsParsed.Clear();
 
@@ -103,13 +103,13 @@ namespace DradaTo.Components.Pureiblocker.Configuration {
                 // A 16-digit number is added whole and as its four 4-digit groups, so a number
                 // typed in groups still matches. For example, "1234567812345678" also adds "1234",
                 // "5678", "1234" and "5678".
-                if ((sParsedElement.Length == 16) && (Double.TryParse(sParsedElement, out iNumeric))) {
+                if ((sParsedElement.Length == 16) && (Double.TryParse(sParsedElement, out dNumeric))) {
                     m_listPersonalDetailsParsed.Add(sParsedElement);
                     m_listPersonalDetailsParsed.Add(sParsedElement.Substring(0, 4));
                     m_listPersonalDetailsParsed.Add(sParsedElement.Substring(4, 4));
                     m_listPersonalDetailsParsed.Add(sParsedElement.Substring(8, 4));
                     m_listPersonalDetailsParsed.Add(sParsedElement.Substring(12, 4));
-                } else if ((sParsedElement.Length >= 10) && (sParsedElement.Length <= 14) && (Double.TryParse(sParsedElement, out iNumeric))) {
+                } else if ((sParsedElement.Length >= 10) && (sParsedElement.Length <= 14) && (Double.TryParse(sParsedElement, out dNumeric))) {
                     m_listPersonalDetailsParsed.Add(sParsedElement);
                     m_listPersonalDetailsParsed.Add("+44" + sParsedElement.Substring(1));
                     m_listPersonalDetailsParsed.Add("+44" + sParsedElement.Substring(1, 4) + " " + sParsedElement.Substring(5));
